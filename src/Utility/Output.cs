@@ -12,6 +12,7 @@ namespace Utility
 
         public static void Write(string str)
         {
+            Console.Write(str);
         }
 
         public static void Write(string fmt, params object[] args)
