@@ -190,6 +190,10 @@ namespace SerialUtility
         }
         private void WriteLine(string format, params object[] args)
         {
+            if (DebugOut)
+            {
+                Console.WriteLine(format, args);
+            }
         }
 
         /// <summary>
