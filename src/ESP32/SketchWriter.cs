@@ -68,9 +68,8 @@ namespace ESP32
 
         private string GetCmdPath(string root_dir, string tool_dir)
         {
-            // Quoted because the path is handed to the tool as a single command string and may
-            // contain spaces.
-            return string.Format("\"{0}\"", Path.Combine(root_dir, tool_dir, "esptool.exe"));
+            // Unquoted: ProcessStartInfo takes the file name as it is, spaces included.
+            return Path.Combine(root_dir, tool_dir, "esptool.exe");
         }
 
         private string GetCmdParams(string port_name, string root_dir, string bin_file_path)
@@ -135,8 +134,8 @@ namespace ESP32
         /// </summary>
         private bool ExistsBinFiles(string bin_file_path)
         {
-            string bin_file = string.Format(@" {0}.ino.bin", bin_file_path);
-            string partitions_bin_file = string.Format(@" {0}.ino.partitions.bin", bin_file_path);
+            string bin_file = string.Format(@"{0}.ino.bin", bin_file_path);
+            string partitions_bin_file = string.Format(@"{0}.ino.partitions.bin", bin_file_path);
 
             // Arduinoで生成されるファインルが存在しているかどうか
             if(!File.Exists(bin_file))
@@ -237,6 +236,8 @@ namespace ESP32
                     {
                         await Task.Delay(100);
                     }
+                    // Waits, off this thread, until the handlers have had the tool's last lines.
+                    await Task.Run(() => cmd_proc.WaitForExit());
 
                     // Any nonzero exit code leaves WriteResult false.
                     if (cmd_proc.ExitCode == 0)
