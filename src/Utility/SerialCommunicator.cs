@@ -40,6 +40,11 @@ namespace Utility
                 try
                 {
                     int count = _port.Read(buffer, 0, buffer.Length);
+                    if (count == 0)
+                    {
+                        // The line has hung up: the board is gone.
+                        return;
+                    }
                     lock (_received)
                     {
                         _received.Append(_port.Encoding.GetString(buffer, 0, count));
