@@ -87,7 +87,7 @@ namespace QFUtil.Tests
             detector.Start();
             try
             {
-                Process.Start("ln", "-s /dev/null " + port).WaitForExit();
+                Process.Start("ln", "-s /dev/null " + port).WaitForExit(10000);
                 detector.Update();
                 Assert.Equal(new[] { port }, added);
                 Assert.Contains(port, detector.PortList);

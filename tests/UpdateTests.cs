@@ -57,7 +57,7 @@ namespace QFUtil.Tests
                 string link = Path.Combine(Application.StartupPath, dir);
                 if (!Directory.Exists(link))
                 {
-                    Process.Start("ln", $"-s \"{Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, dir)}\" \"{link}\"").WaitForExit();
+                    Process.Start("ln", $"-s \"{Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, dir)}\" \"{link}\"").WaitForExit(10000);
                     _links.Add(link);
                 }
             }
@@ -65,7 +65,7 @@ namespace QFUtil.Tests
 
         public void Dispose()
         {
-            _links.ForEach(link => Process.Start("rm", $"\"{link}\"").WaitForExit());
+            _links.ForEach(link => Process.Start("rm", $"\"{link}\"").WaitForExit(10000));
         }
 
         private static readonly (int Offset, string File)[] Flashed =
@@ -206,7 +206,7 @@ namespace QFUtil.Tests
         {
             string name = "qfkill" + Process.GetCurrentProcess().Id;
             string path = Path.Combine(Path.GetTempPath(), name);
-            Process.Start("cp", "/bin/sleep " + path).WaitForExit();
+            Process.Start("cp", "/bin/sleep " + path).WaitForExit(10000);
             using (var process = Process.Start(path, "60"))
             {
                 Assert.True(SketchWriter.KillProcess(name));

@@ -50,14 +50,25 @@ namespace QFUtil.Tests
                 try { typeof(QFUtilMain).Assembly.EntryPoint.Invoke(null, null); }
                 finally { _ended.Set(); }
             });
-            Form main = null;
-            Until(() => (main = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == "frmMain" && !f.IsDisposed)) != null
-                && main.IsHandleCreated, 20);
-            Main = main;
-            Until(() => On(() => QFUtilMain.Instance.MainForm == Main && Main.Visible), 20);
+            Form earlier = QFUtilMain.Instance.MainForm;
+            Until(() => QFUtilMain.Instance.MainForm != earlier, 20);
+            Main = QFUtilMain.Instance.MainForm;
+            Until(() => On(() => Main.Visible), 20);
         }
 
-        public T On<T>(Func<T> f) => (T)Main.Invoke(f);
+        /// <summary>
+        /// Runs f on the UI thread, as the window's own events do.
+        /// </summary>
+        public T On<T>(Func<T> f)
+        {
+            if (!Main.InvokeRequired)
+            {
+                return f();
+            }
+            IAsyncResult result = Main.BeginInvoke(f);
+            Assert.True(result.AsyncWaitHandle.WaitOne(60000), "the UI thread is stuck");
+            return (T)Main.EndInvoke(result);
+        }
 
         public Control Find(string name) => On(() => Main.Controls.Find(name, true).First());
 
@@ -126,7 +137,7 @@ namespace QFUtil.Tests
             if (!_ended.IsSet)
             {
                 On(() => { Main.Close(); return 0; });
-                _ended.Wait();
+                _ended.Wait(30000);
             }
         }
     }
