@@ -21,15 +21,15 @@ namespace QFUtil.Tests
         // Mono's forms post their async completions to the thread that first made a form, so all
         // the program's runs share one UI thread, as the program itself has.
         private static readonly BlockingCollection<Action> UiWork = new BlockingCollection<Action>();
+        private static readonly Thread UiThread = new Thread(() => { foreach (Action work in UiWork.GetConsumingEnumerable()) work(); });
         private readonly ManualResetEventSlim _ended = new ManualResetEventSlim();
-        public Form Main { get; }
+        public Form Main { get; private set; }
 
         static Wizard()
         {
-            var ui = new Thread(() => { foreach (Action work in UiWork.GetConsumingEnumerable()) work(); });
-            ui.IsBackground = true;
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
+            UiThread.IsBackground = true;
+            UiThread.SetApartmentState(ApartmentState.STA);
+            UiThread.Start();
         }
 
         public static T OnUiThread<T>(Func<T> f)
@@ -45,15 +45,26 @@ namespace QFUtil.Tests
 
         public Wizard()
         {
+            var shown = new ManualResetEventSlim();
+            Form earlier = QFUtilMain.Instance.MainForm;
+            EventHandler idle = null;
+            // Once the new main window is up and its message loop idle, the test may drive it.
+            idle = (sender, e) =>
+            {
+                if (QFUtilMain.Instance.MainForm != earlier && QFUtilMain.Instance.MainForm.Visible)
+                {
+                    Application.Idle -= idle;
+                    Main = QFUtilMain.Instance.MainForm;
+                    shown.Set();
+                }
+            };
             UiWork.Add(() =>
             {
+                Application.Idle += idle;
                 try { typeof(QFUtilMain).Assembly.EntryPoint.Invoke(null, null); }
                 finally { _ended.Set(); }
             });
-            Form earlier = QFUtilMain.Instance.MainForm;
-            Until(() => QFUtilMain.Instance.MainForm != earlier, 20);
-            Main = QFUtilMain.Instance.MainForm;
-            Until(() => On(() => Main.Visible), 20);
+            Assert.True(shown.Wait(20000), "the main window did not open");
         }
 
         /// <summary>
@@ -61,7 +72,7 @@ namespace QFUtil.Tests
         /// </summary>
         public T On<T>(Func<T> f)
         {
-            if (!Main.InvokeRequired)
+            if (Thread.CurrentThread == UiThread)
             {
                 return f();
             }
