@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Utility;
 using Xunit;
@@ -71,11 +72,15 @@ namespace QFUtil.Tests
             {
                 Output.InfoLog("Method", "{literal}");
                 Output.ErrorLog("Method", "code {0}", 7);
+                Output.ErrorLog("Method", "{literal}");
+                Output.WarningLog("Method", "{literal}");
+                Output.DebugLog("Method", "{literal}");
             });
             var lines = printed.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            Assert.Equal(2, lines.Length);
+            Assert.Equal(5, lines.Length);
             Assert.Matches(@"^\d{4}/\d\d/\d\d,\d\d:\d\d:\d\d,\d{3},""Method"",\{literal\}$", lines[0]);
             Assert.EndsWith(@",""Method"",code 7", lines[1]);
+            Assert.All(lines.Skip(2), line => Assert.EndsWith(@",""Method"",{literal}", line));
         }
 
         [Fact]

@@ -58,9 +58,9 @@ namespace Utility
             string message_str = string.Empty;
 
             string format_str = "\"{0}\",{1}";
-            // Called with no extra arguments, params gives an empty array, not null. So fmt still
-            // goes through string.Format, and unescaped braces throw FormatException.
-            if (args != null)
+            // Called with no extra arguments, params gives an empty array, not null: fmt is then
+            // used verbatim, so literal braces are safe.
+            if (args != null && args.Length > 0)
             {
                 message_str = string.Format(format_str, method, string.Format(fmt, args));
             }
@@ -76,7 +76,7 @@ namespace Utility
             string message_str = string.Empty;
 
             string format_str = "\"{0}\",{1}";
-            if (args != null)
+            if (args != null && args.Length > 0)
             {
                 message_str = string.Format(format_str, method, string.Format(fmt, args));
             }
@@ -92,8 +92,7 @@ namespace Utility
             string message_str = string.Empty;
 
             string format_str = "\"{0}\",{1}";
-            // Unlike the other log methods, an empty args array uses fmt verbatim, so literal
-            // braces are safe here.
+            // An empty args array uses fmt verbatim, so literal braces are safe here.
             if (args != null && args.Length > 0)
             {
                 message_str = string.Format(format_str, method, string.Format(fmt, args));
@@ -111,7 +110,7 @@ namespace Utility
             string message_str = string.Empty;
 
             string format_str = "\"{0}\",{1}";
-            if (args != null)
+            if (args != null && args.Length > 0)
             {
                 message_str = string.Format(format_str, method, string.Format(fmt, args));
             }
