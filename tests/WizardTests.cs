@@ -24,6 +24,8 @@ namespace QFUtil.Tests
                 Assert.Equal("frmSubInputLicense", wizard.Page);
                 wizard.Next();
                 Assert.Equal("frmSubPortSelect", wizard.Page);
+                // Once the port search has ended, so that its end does not set the buttons again.
+                Wizard.Until(() => wizard.NextEnabled, 20);
 
                 wizard.On(() =>
                 {
