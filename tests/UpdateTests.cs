@@ -38,6 +38,7 @@ namespace QFUtil.Tests
         public void Dispose()
         {
             _process.Kill();
+            _process.WaitForExit(10000);
             _process.Dispose();
         }
     }
@@ -189,7 +190,7 @@ namespace QFUtil.Tests
         }
 
         [Fact]
-        public void SerialObject_SendAndWait_SendsNothingOnAStopRequestOrAClosedPort()
+        public void SerialObject_SendAndWait_SendsNothingOnAStopRequestOrAClosedPort_AndFailsWhenTheWriteFails()
         {
             var probe = new BoardProbe();
             using (var closed = new SafeSerialPort("COM13", 115200, Parity.None, 8, StopBits.One))
@@ -198,6 +199,14 @@ namespace QFUtil.Tests
                 Assert.False(probe.SendAndWait(closed, "#000\r", 100));
                 probe.StopRequest = true;
                 Assert.False(probe.SendAndWait(closed, "#000\r", 100));
+            }
+
+            var board = new Board("COM13", answers: false);
+            using (var port = new SafeSerialPort("COM13", 115200, Parity.None, 8, StopBits.One))
+            {
+                port.Open();
+                board.Dispose(); // unplugged: the line hangs up
+                Assert.False(probe.Send(port, "#000\r"));
             }
         }
 

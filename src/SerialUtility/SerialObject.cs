@@ -214,7 +214,7 @@ namespace SerialUtility
         {
             if (DebugOut)
             {
-                Console.WriteLine("[DEBUG] {0},{1}", DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss.fff"), line);
+                Console.WriteLine("[DEBUG] {0},{1}", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff"), line);
             }
         }
 
@@ -243,6 +243,7 @@ namespace SerialUtility
             catch (Exception ex)
             {
                 SerialUtilityLog.ExceptionProc("Send", ex);
+                return false;
             }
             return true;
         }
@@ -269,9 +270,9 @@ namespace SerialUtility
         /// <returns>成功ならTrue</returns>
         public bool SendAndWait(SafeSerialPort com, string cmd, int wait_msec)
         {
-            // Returns false when a stop is requested, when the port is closed, or when no reply
-            // comes within wait_msec. A new event per call keeps a late Set from an earlier
-            // command from ending this wait.
+            // Returns false when a stop is requested, when the send fails, when no reply comes
+            // within wait_msec, or when an exception is caught. A new event per call keeps a late
+            // Set from an earlier command from ending this wait.
             try
             {
                 // 停止要求があれば送信しない
@@ -302,6 +303,7 @@ namespace SerialUtility
             catch (Exception ex)
             {
                 SerialUtilityLog.ExceptionProc("SendAndWait", ex);
+                return false;
             }
             finally
             {

@@ -30,7 +30,7 @@ namespace SerialUtility
             // Ordinary lines appear only with DebugOut set, or when a caller forces them.
             if (DebugOut || force)
             {
-                Console.WriteLine("{0},{1}", DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss.fff"), line);
+                Console.WriteLine("{0},{1}", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff"), line);
             }
         }
     }
