@@ -1,11 +1,13 @@
 #!/usr/bin/env python3
 """Stand-in for the robot board on its USB serial port (see README).
 
-Usage: board.py PORT
+Usage: board.py PORT [STARTUP]
 Opens a pseudo-terminal and links PORT in the working directory to it, so that a program opening
-"PORT" reaches the board. Prints the startup line when it starts and again after #997 (restart),
-answers each command ended by \\r with a line, appends each command to PORT.log, and keeps what
-"#912,<id>,<value>" sets in PORT.settings as "<id>=<value>" lines. It checks no licence code.
+"PORT" reaches the board. Prints its startup line (STARTUP, by default the firmware's
+"R321J main loop start") when it starts and again after #997 (restart), in two pieces a moment
+apart as a serial line may deliver it; answers each command ended by \\r with a line, appends each
+command to PORT.log, and keeps what "#912,<id>,<value>" sets in PORT.settings as "<id>=<value>"
+lines. It checks no licence code.
 """
 import os
 import pty
@@ -13,7 +15,15 @@ import sys
 import time
 import tty
 
-STARTUP = b"R321J main loop start\r\n"
+STARTUP = (sys.argv[2] if len(sys.argv) > 2 else "R321J main loop start").encode("ascii") + b"\r\n"
+
+
+def start_up():
+    half = len(STARTUP) // 2
+    os.write(master, STARTUP[:half])
+    time.sleep(0.3)
+    os.write(master, STARTUP[half:])
+
 
 port = sys.argv[1]
 master, slave = pty.openpty()
@@ -21,7 +31,7 @@ tty.setraw(slave)
 if os.path.lexists(port):
     os.remove(port)
 os.symlink(os.ttyname(slave), port)
-os.write(master, STARTUP)
+start_up()
 
 settings = {}
 pending = b""
@@ -40,4 +50,4 @@ while True:
         os.write(master, f"OK {command}\r\n".encode("ascii", "replace"))
         if command == "#997":
             time.sleep(0.5)
-            os.write(master, STARTUP)
+            start_up()

@@ -14,8 +14,8 @@ using Xunit;
 namespace QFUtil.Tests
 {
     /// <summary>
-    /// The board stand-in on a port in the working directory; one that does not answer is a bare
-    /// pseudo-terminal.
+    /// The board stand-in on a port in the working directory, printing startup once started (by
+    /// default the firmware's line); one that does not answer is a bare pseudo-terminal.
     /// </summary>
     sealed class Board : System.IDisposable
     {
@@ -24,14 +24,14 @@ namespace QFUtil.Tests
         public string Port { get; }
         public string[] Log => File.ReadAllLines(Port + ".log");
 
-        public Board(string port, bool answers = true)
+        public Board(string port, bool answers = true, string startup = null)
         {
             Port = port;
             foreach (string file in new[] { port, port + ".log", port + ".settings", port + ".flash" })
             {
                 File.Delete(file);
             }
-            _process = Process.Start(new ProcessStartInfo("python3", (answers ? "board.py" : SILENT) + " " + port) { UseShellExecute = false });
+            _process = Process.Start(new ProcessStartInfo("python3", (answers ? "board.py" : SILENT) + " " + port + (startup == null ? "" : $" \"{startup}\"")) { UseShellExecute = false });
             Wizard.Until(() => File.Exists(port), 10);
         }
 
@@ -112,6 +112,20 @@ namespace QFUtil.Tests
                     Assert.Equal(data, image.Skip(offset).Take(data.Length));
                     Assert.Contains(Path.GetFileName(file), console);
                 }
+            }
+        }
+
+        [Fact]
+        public void UpdatePage_WhenTheBoardNeverStarts_GivesUpOnTheLicenceStep_AndStaysResponsive()
+        {
+            Wizard.Devices(Wizard.UsbSerial("COM4"));
+            using (new Board("COM4", startup: "R321J boot failed"))
+            using (var wizard = new Wizard())
+            {
+                RunUpdate(wizard, "ABCD-EFGH-IJKL-MNOP");
+
+                Assert.Equal("ファームウェアの更新に失敗しました", wizard.Title);
+                Assert.Contains("[EXCEPTION] UpdateAquestalkLicenseCode", wizard.On(() => wizard.Find("txtConsole").Text));
             }
         }
 

@@ -15,8 +15,8 @@ namespace QFUtil
         Task task;
         SketchWriter _sketch_writer = null;
         /// <summary>
-        /// Text the device sends once its restart is complete; WaitStartUp polls for a received
-        /// chunk containing it.
+        /// Text the device sends once its restart is complete; WaitStartUp polls for it in what
+        /// has been received.
         /// </summary>
         private const string STARTUP_END_STRING = "R321J main loop start";
         Utility.SerialCommunicator communicator;
@@ -109,12 +109,11 @@ namespace QFUtil
             await Task.Delay(5000);
 
             //ライセンスコードを更新
-            await UpdateAquestalkLicenseCode(QFUtilMain.Instance.AquestalkLicenseCode);
+            bool license_result = await UpdateAquestalkLicenseCode(QFUtilMain.Instance.AquestalkLicenseCode);
 
             this.WriteConsole($"{Environment.NewLine}Firmware update process is end...{Environment.NewLine}");
-            // Reflects only the flashing result; the license step reports through console output
-            // alone.
-            if (_sketch_writer.WriteResult)
+            // Success only when both the flashing and the license step succeeded.
+            if (_sketch_writer.WriteResult && license_result)
             {
                 QFUtilMain.Instance.UpdateMainTitleMessage($"ファームウェアの更新が終わりました", System.Drawing.Color.White, System.Drawing.Color.Blue);
             }
@@ -127,8 +126,8 @@ namespace QFUtil
 
         /// <summary>
         /// Returns false only when no port is open. If nothing has arrived 100 ms after the call,
-        /// it returns true at once. Otherwise it polls every 200 ms, with no time limit, until a
-        /// received chunk contains STARTUP_END_STRING.
+        /// it returns true at once. Otherwise it polls every 200 ms until what has been received
+        /// contains STARTUP_END_STRING, and throws TimeoutException after STARTUP_TIMEOUT.
         /// </summary>
         private async Task<bool> WaitStartUp()
         {
@@ -138,18 +137,20 @@ namespace QFUtil
             }
             await Task.Delay(100);
             const int LOOP_INTERVAL = 200; /* msec. */
+            const int STARTUP_TIMEOUT = 10000; /* msec. */
             if (communicator.CheckReceived())
             {
-                for (; ; )
+                // The line may arrive split across several received chunks, so they are joined.
+                string received = string.Empty;
+                int waited = 0;
+                while (!(received += communicator.GetReceived()).Contains(STARTUP_END_STRING))
                 {
-                    if (!communicator.CheckReceived())
+                    if (waited >= STARTUP_TIMEOUT)
                     {
-                        System.Threading.Thread.Sleep(LOOP_INTERVAL);
+                        throw new TimeoutException("No startup line from the device.");
                     }
-                    else if (communicator.GetReceived().Contains(STARTUP_END_STRING))
-                    {
-                        break;
-                    }
+                    await Task.Delay(LOOP_INTERVAL);
+                    waited += LOOP_INTERVAL;
                 }
                 await Task.Delay(LOOP_INTERVAL);
             }
@@ -160,13 +161,13 @@ namespace QFUtil
         /// ライセンスコードを書き込み
         /// </summary>
         /// <param name="aquestalk_license_code"></param>
-        /// <returns></returns>
-        private async Task UpdateAquestalkLicenseCode(string aquestalk_license_code)
+        /// <returns>False when the code could not be sent or the device did not start again.</returns>
+        private async Task<bool> UpdateAquestalkLicenseCode(string aquestalk_license_code)
         {
             try
             {
-                // The throw lands in the catch below, so an empty code skips the device step
-                // without stopping UpdateFirmware.
+                // The throw lands in the catch below, so an empty code skips the device step and
+                // fails it without stopping UpdateFirmware.
                 if (string.IsNullOrEmpty(aquestalk_license_code))
                 {
                     throw new ArgumentNullException(nameof(aquestalk_license_code));
@@ -192,11 +193,12 @@ namespace QFUtil
                 await WaitStartUp();
 
                 WriteConsole("Aquestalk Lisence code update end..." + Environment.NewLine);
-                return;
+                return true;
             }
             catch (Exception ex)
             {
-                Console.WriteLine("[EXCEPTION] {0} {1}", nameof(UpdateAquestalkLicenseCode), ex.Message);
+                WriteLineConsole(string.Format("[EXCEPTION] {0} {1}", nameof(UpdateAquestalkLicenseCode), ex.Message));
+                return false;
             }
             finally
             {
