@@ -269,7 +269,7 @@ namespace SerialUtility
             this.Searching = false;
 
             // キャンセル要求があった場合は何もしない
-            if (_cancel_request)
+            if (_cancel_request || e.Cancelled)
             {
                 return;
             }

@@ -211,8 +211,9 @@ namespace SerialUtility
             Regex reg = new Regex(com_pattern);
 
             // すべてのPnPデバイスを検索してポート名が取れたら格納していく
-            ManagementClass pnps = new ManagementClass("Win32_PnPEntity");
-            foreach (ManagementObject pnp in pnps.GetInstances())
+            using ManagementClass pnps = new ManagementClass("Win32_PnPEntity");
+            using ManagementObjectCollection pnp_instances = pnps.GetInstances();
+            foreach (ManagementObject pnp in pnp_instances)
             {
                 // デバイス名(non-exist時はnull)
                 Object dev_name = pnp.GetPropertyValue("Name");

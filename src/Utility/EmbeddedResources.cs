@@ -32,7 +32,9 @@ namespace Utility
         /// </summary>
         public Bitmap GetBitmap(string resource_name)
         {
-            return new Bitmap(MyAssembly.GetManifestResourceStream(resource_name));
+            // No resource of that name gives null, which SetFormBackground skips.
+            System.IO.Stream stream = MyAssembly.GetManifestResourceStream(resource_name);
+            return stream == null ? null : new Bitmap(stream);
         }
 
         public void SetFormBackground(Form form, string resource_name)

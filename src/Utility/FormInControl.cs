@@ -92,8 +92,8 @@ namespace Utility
             form.TopLevel = false;
             form.FormBorderStyle = FormBorderStyle.None;
             form.Visible = false;
-            // Sized to Target when added. Later resizes of Target are not followed.
-            form.ClientSize = this.Target.Size;
+            // Sized to Target when added, if there is one. Later resizes of Target are not followed.
+            form.ClientSize = this.Target?.Size ?? form.ClientSize;
             form.BackColor = this.Background;
 
             // 登録されていない場合は追加

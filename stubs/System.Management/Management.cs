@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace System.Management
 {
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string _path;
 
@@ -41,10 +41,20 @@ namespace System.Management
             }
             return instances;
         }
+
+        /// <summary>
+        /// Nothing to release: the instances are read from the file at once.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : Collection<ManagementObject>
+    public class ManagementObjectCollection : Collection<ManagementObject>, IDisposable
     {
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementObject
