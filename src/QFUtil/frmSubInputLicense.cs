@@ -25,9 +25,9 @@ namespace QFUtil
             this.VisibleChanged += this.SubVisibleChanged;
         }
 
-        private void frmSubStart_Load(object sender, EventArgs e)
+        private void frmSubInputLicense_Load(object sender, EventArgs e)
         {
-            Utility.Output.WriteLine($"{nameof(frmSubStart_Load)}");
+            Utility.Output.WriteLine(nameof(frmSubInputLicense_Load));
             this.lblTitleLicenseCode.Text = "Licence Code:";
             this.txtLicenseCode.Text = SAMPLE_LICENSE_CODE;
         }
@@ -36,7 +36,7 @@ namespace QFUtil
         {
             if (((Control)sender).Visible)
             {
-                Utility.Output.WriteLine($"{nameof(SubVisibleChanged)}() frmSubStart.{nameof(Visible)}={{0}}", Visible);
+                Utility.Output.WriteLine($"{nameof(SubVisibleChanged)}() frmSubInputLicense.{nameof(Visible)}={{0}}", Visible);
                 QFUtilMain.Instance.UpdateMainTitleMessage("ファームウェアアップデート");
                 QFUtilMain.Instance.UpdateMainButtonEnabled(true, true);
                 var message = new System.Text.StringBuilder();
@@ -132,8 +132,8 @@ namespace QFUtil
             this.Margin = new Padding(7, 8, 7, 8);
             this.Name = "frmSubInputLicense";
             this.StartPosition = FormStartPosition.CenterParent;
-            this.Text = "frmSubStart";
-            this.Load += new EventHandler(this.frmSubStart_Load);
+            this.Text = "frmSubInputLicense";
+            this.Load += new EventHandler(this.frmSubInputLicense_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

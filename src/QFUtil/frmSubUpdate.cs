@@ -30,16 +30,16 @@ namespace QFUtil
             this.VisibleChanged += this.SubVisibleChanged;
         }
 
-        private void frmSubConfirmUpdate_Load(object sender, EventArgs e)
+        private void frmSubUpdate_Load(object sender, EventArgs e)
         {
-            Utility.Output.WriteLine($"{nameof(frmSubConfirmUpdate_Load)}");
+            Utility.Output.WriteLine(nameof(frmSubUpdate_Load));
         }
 
         private void SubVisibleChanged(object sender, EventArgs e)
         {
             if (((Control)sender).Visible)
             {
-                Utility.Output.WriteLine($"{nameof(SubVisibleChanged)}() frmSubConfirmUpdate.{nameof(Visible)}={{0}}", Visible);
+                Utility.Output.WriteLine($"{nameof(SubVisibleChanged)}() frmSubUpdate.{nameof(Visible)}={{0}}", Visible);
                 QFUtilMain.Instance.UpdateMainTitleMessage("ファームウェアの更新をしています");
                 QFUtilMain.Instance.UpdateMainButtonEnabled(true, true);
 
@@ -229,7 +229,7 @@ namespace QFUtil
             this.lblMessage.Name = "lblMessage";
             this.lblMessage.Size = new Size(420, 59);
             this.lblMessage.TabIndex = 1;
-            this.lblMessage.Text = "frmSubConfirmUpdate";
+            this.lblMessage.Text = "frmSubUpdate";
             this.lblMessage.TextAlign = ContentAlignment.MiddleCenter;
             // 
             // txtConsole
@@ -255,8 +255,8 @@ namespace QFUtil
             this.Font = new Font("メイリオ", 15.75F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(128)));
             this.Margin = new Padding(7, 8, 7, 8);
             this.Name = "frmSubUpdate";
-            this.Text = "frmSubConfirmUpdate";
-            this.Load += new EventHandler(this.frmSubConfirmUpdate_Load);
+            this.Text = "frmSubUpdate";
+            this.Load += new EventHandler(this.frmSubUpdate_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
         }
