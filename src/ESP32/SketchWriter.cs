@@ -80,10 +80,9 @@ namespace ESP32
             string version = ESP32_VERSION; // Default Version
 
             // ESP32 tools root dir
-            string esp32_tools_dir = string.Empty;
             // With the default version this resolves to e.g.
             // RootDir\esp32\hardware\esp32\2.0.0\tools.
-            esp32_tools_dir = string.Format(@"esp32\hardware\esp32\{0}\tools", version);
+            string esp32_tools_dir = string.Format(@"esp32\hardware\esp32\{0}\tools", version);
 
             // compile maked bin files from temporary directory.
             StringBuilder compile_params = new StringBuilder();

@@ -185,7 +185,6 @@ namespace QFUtil
         /// </summary>
         public void ClickNext()
         {
-            string change_form = string.Empty;
             if (this.BeforeChanging != null)
             {
                 BeforeChangingEventArgs ev = new BeforeChangingEventArgs();
@@ -195,7 +194,7 @@ namespace QFUtil
                 if (ev.Cancel == true) { return; }
             }
 
-            change_form = string.Empty;
+            string change_form = string.Empty;
             // The wizard order is start, licence, port, update; these strings must match each
             // sub-form's Name.
             if (this._form_in_control.Current().Name == "frmSubStart")

@@ -95,11 +95,9 @@ namespace QFUtil
             }
             _sketch_writer.WriteConsole = new SketchWriter.WriteConsoleDelegate(WriteConsole);
 
-            var bin_dir = string.Empty;
-            bin_dir = "Qum32FirmB_R3J";
+            var bin_dir = "Qum32FirmB_R3J";
 
-            var bin_file_path = string.Empty;
-            bin_file_path = Path.Combine(Application.StartupPath, "bin_file");
+            var bin_file_path = Path.Combine(Application.StartupPath, "bin_file");
             // Example: StartupPath\bin_file\Qum32FirmB_R3J.
             bin_file_path = Path.Combine(bin_file_path, bin_dir);
 
@@ -115,11 +113,11 @@ namespace QFUtil
             // Success only when both the flashing and the license step succeeded.
             if (_sketch_writer.WriteResult && license_result)
             {
-                QFUtilMain.Instance.UpdateMainTitleMessage($"ファームウェアの更新が終わりました", System.Drawing.Color.White, System.Drawing.Color.Blue);
+                QFUtilMain.Instance.UpdateMainTitleMessage("ファームウェアの更新が終わりました", Color.White, Color.Blue);
             }
             else
             {
-                QFUtilMain.Instance.UpdateMainTitleMessage($"ファームウェアの更新に失敗しました", System.Drawing.Color.White, System.Drawing.Color.Red);
+                QFUtilMain.Instance.UpdateMainTitleMessage("ファームウェアの更新に失敗しました", Color.White, Color.Red);
             }
             QFUtilMain.Instance.UpdateMainButtonEnabled(true, true);
         }
@@ -183,10 +181,9 @@ namespace QFUtil
                 await Task.Delay(100);
 
                 string res = string.Empty;
-                string cmd = string.Empty;
                 // Example: code ABCD-EFGH-IJKL-MNOP is sent as #912,32,ABCD-EFGH-IJKL-MNOP
                 // followed by a carriage return.
-                cmd = $"#912,32,{aquestalk_license_code}\r"; /* VOICEID_USER_DEF */
+                string cmd = $"#912,32,{aquestalk_license_code}\r"; /* VOICEID_USER_DEF */
                 communicator.SendReceive(cmd, ref res);
                 // No reply is read; the next WaitStartUp waits for the startup line again.
                 communicator.Send("#997\r");

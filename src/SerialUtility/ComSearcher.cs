@@ -427,8 +427,7 @@ namespace SerialUtility
                         bool contains = false;
 
                         // QX-001R3Jであるかチェックを行う
-                        string caption = string.Empty;
-                        caption = GetDeviceCaption(key, mo);
+                        string caption = GetDeviceCaption(key, mo);
 
                         foreach (string contains_key in ContainsKeys)
                         {

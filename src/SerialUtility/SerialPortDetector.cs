@@ -205,7 +205,6 @@ namespace SerialUtility
             // Name is kept, e.g. "USB Serial Device (COM7)" gives "COM7".
             string com_pattern = @"(COM[1-9][0-9]?[0-9]?)";
             Dictionary<String, ManagementObject> com_deivce_list = new Dictionary<string, ManagementObject>();
-            System.Collections.ArrayList ports = new System.Collections.ArrayList();
 
             // COMポート名のみを取得する用の正規表現
             Regex reg = new Regex(com_pattern);
@@ -246,7 +245,6 @@ namespace SerialUtility
             // ネットワークインターフェースを列挙する
             foreach (NetworkInterface var in NetworkInterface.GetAllNetworkInterfaces())
             {
-                PhysicalAddress mac_address = var.GetPhysicalAddress();
                 WriteLine("[{0}] [{1}] [{2}]", var.Name, var.GetPhysicalAddress(), var.Description);
             }
 
