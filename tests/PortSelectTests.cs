@@ -62,17 +62,17 @@ namespace QFUtil.Tests
         }
 
         [Fact]
-        public void GetComDeciveList_KeysDevicesByPort_AndPrintsThemOnlyWithDebugOut()
+        public void GetComDeviceList_KeysDevicesByPort_AndPrintsThemOnlyWithDebugOut()
         {
             Wizard.Devices(Wizard.UsbSerial("COM6"), "Bluetooth Adapter\tBluetooth Adapter\tBTH\\1");
             var detector = new SerialPortDetector();
             Dictionary<string, System.Management.ManagementObject> devices = null;
 
-            Assert.Equal(string.Empty, Wizard.Printed(() => devices = detector.GetComDeciveList()));
+            Assert.Equal(string.Empty, Wizard.Printed(() => devices = detector.GetComDeviceList()));
             Assert.Equal(new[] { "COM6" }, devices.Keys);
 
             detector.DebugOut = true;
-            Assert.Contains("[Caption] = [USB Serial Device (COM6)]", Wizard.Printed(() => detector.GetComDeciveList()));
+            Assert.Contains("[Caption] = [USB Serial Device (COM6)]", Wizard.Printed(() => detector.GetComDeviceList()));
         }
 
         [Fact]

@@ -75,7 +75,7 @@ namespace ESP32
         private string GetCmdParams(string port_name, string root_dir, string bin_file_path)
         {
             const string ESP32_VERSION = "2.0.0";
-            const string V1_0_3_VERSION = "1.0.5";
+            const string V1_0_5_VERSION = "1.0.5";
 
             string version = ESP32_VERSION; // Default Version
 
@@ -85,47 +85,47 @@ namespace ESP32
             string esp32_tools_dir = string.Format(@"esp32\hardware\esp32\{0}\tools", version);
 
             // compile maked bin files from temporary directory.
-            StringBuilder compile_params = new StringBuilder();
+            StringBuilder cmd_params = new StringBuilder();
 
             // Set chip
-            compile_params.Append(" --chip esp32");
+            cmd_params.Append(" --chip esp32");
 
             // Set port
-            compile_params.Append(string.Format(" --port \"{0}\"", (port_name ?? string.Empty).Replace("\"", string.Empty)));
+            cmd_params.Append(string.Format(" --port \"{0}\"", (port_name ?? string.Empty).Replace("\"", string.Empty)));
 
             // Set Baudrate
-            compile_params.Append(" --baud 921600");
+            cmd_params.Append(" --baud 921600");
 
             // Set reset mode before writing
-            compile_params.Append(" --before default_reset");
+            cmd_params.Append(" --before default_reset");
 
             // Set write and hard reset option for run user program after write.
-            compile_params.Append(" --after hard_reset write_flash -z");
+            cmd_params.Append(" --after hard_reset write_flash -z");
 
             // Set flash mode
-            compile_params.Append(" --flash_mode dio");
+            cmd_params.Append(" --flash_mode dio");
 
             // Set flash frequency
-            compile_params.Append(" --flash_freq 80m");
+            cmd_params.Append(" --flash_freq 80m");
 
             // Set flash size detect
-            compile_params.Append(" --flash_size detect 0xe000");
+            cmd_params.Append(" --flash_size detect 0xe000");
 
-            compile_params.Append(string.Format(@" ""{0}\{1}\{2}"" 0x1000", root_dir, esp32_tools_dir, @"partitions\boot_app0.bin"));
-            if (version == V1_0_3_VERSION)
+            cmd_params.Append(string.Format(@" ""{0}\{1}\{2}"" 0x1000", root_dir, esp32_tools_dir, @"partitions\boot_app0.bin"));
+            if (version == V1_0_5_VERSION)
             {
-                compile_params.Append(string.Format(@" ""{0}\{1}\{2}"" 0x10000", root_dir, esp32_tools_dir, @"sdk\bin\bootloader_qio_80m.bin"));
+                cmd_params.Append(string.Format(@" ""{0}\{1}\{2}"" 0x10000", root_dir, esp32_tools_dir, @"sdk\bin\bootloader_qio_80m.bin"));
             }
             else
             {
                 // bin_file_path is a base name without extension, e.g. "C:\build\sketch" gives
                 // "C:\build\sketch.ino.bootloader.bin".
-                compile_params.Append(string.Format(@" ""{0}.ino.bootloader.bin"" 0x10000", bin_file_path));
+                cmd_params.Append(string.Format(@" ""{0}.ino.bootloader.bin"" 0x10000", bin_file_path));
             }
-            compile_params.Append(string.Format(@" ""{0}.ino.bin"" 0x8000", bin_file_path));
-            compile_params.Append(string.Format(@" ""{0}.ino.partitions.bin""", bin_file_path));
+            cmd_params.Append(string.Format(@" ""{0}.ino.bin"" 0x8000", bin_file_path));
+            cmd_params.Append(string.Format(@" ""{0}.ino.partitions.bin""", bin_file_path));
 
-            return compile_params.ToString();
+            return cmd_params.ToString();
         }
 
         /// <summary>
@@ -196,13 +196,13 @@ namespace ESP32
                 string cmd = GetCmdPath(this.RootDir, ESP_TOOL_DIR);
 
                 // Command line parameters
-                string compile_params = GetCmdParams(port_name, this.RootDir, full_bin_file_path);
-                Console.WriteLine(compile_params);
+                string cmd_params = GetCmdParams(port_name, this.RootDir, full_bin_file_path);
+                Console.WriteLine(cmd_params);
 
                 using (Process cmd_proc = new Process())
                 {
                     // UseShellExecute must be false for the standard streams to be redirected.
-                    cmd_proc.StartInfo = new ProcessStartInfo(cmd, compile_params)
+                    cmd_proc.StartInfo = new ProcessStartInfo(cmd, cmd_params)
                     {
                         // Command shell
                         UseShellExecute = false,

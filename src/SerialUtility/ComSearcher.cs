@@ -348,15 +348,15 @@ namespace SerialUtility
         private void SearchPort(DoWorkEventArgs e)
         {
             // ポート情報を取得
-            Dictionary<string, ManagementObject> com_devices1 = SerialPortDetector.Instance.GetComDeciveList();
+            Dictionary<string, ManagementObject> detected_devices = SerialPortDetector.Instance.GetComDeviceList();
             // Copied into a new dictionary. Later passes replace this reference with a fresh list.
             Dictionary<string, ManagementObject> com_devices = new Dictionary<string, ManagementObject>();
 
             // 取れた情報の一覧を作る
             StringBuilder sb = new StringBuilder();
-            foreach (string key in com_devices1.Keys)
+            foreach (string key in detected_devices.Keys)
             {
-                com_devices.Add(key, com_devices1[key]);
+                com_devices.Add(key, detected_devices[key]);
             }
             foreach (string key in com_devices.Keys)
             {
@@ -488,7 +488,7 @@ namespace SerialUtility
                 com_devices.Clear();
                 try
                 {
-                    com_devices = SerialPortDetector.Instance.GetComDeciveList();
+                    com_devices = SerialPortDetector.Instance.GetComDeviceList();
                 }
                 catch (Exception ex)
                 {

@@ -248,16 +248,16 @@ namespace SerialUtility
             return true;
         }
 
-        private bool _stop_reqest = false;
+        private bool _stop_request = false;
         public bool StopRequest
         {
             get
             {
-                return _stop_reqest;
+                return _stop_request;
             }
             set
             {
-                _stop_reqest = value;
+                _stop_request = value;
             }
         }
 

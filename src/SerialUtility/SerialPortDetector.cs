@@ -39,7 +39,7 @@ namespace SerialUtility
 
     /// <summary>
     /// Polls SerialPort.GetPortNames every Interval ms on a background task and raises OnAddPort
-    /// and OnDecreasedPort for the differences. GetComDeciveList maps COM names to WMI PnP devices
+    /// and OnDecreasedPort for the differences. GetComDeviceList maps COM names to WMI PnP devices
     /// for ComSearcher.
     /// </summary>
     public class SerialPortDetector
@@ -199,12 +199,12 @@ namespace SerialUtility
         /// <summary>
         /// COMポート名をキーにしたデバイスの一覧を取得する
         /// </summary>
-        public Dictionary<string, ManagementObject> GetComDeciveList()
+        public Dictionary<string, ManagementObject> GetComDeviceList()
         {
             // Matches COM1 to COM999 without a leading zero. Only the first match in the device
             // Name is kept, e.g. "USB Serial Device (COM7)" gives "COM7".
             string com_pattern = @"(COM[1-9][0-9]?[0-9]?)";
-            Dictionary<String, ManagementObject> com_deivce_list = new Dictionary<string, ManagementObject>();
+            Dictionary<String, ManagementObject> com_device_list = new Dictionary<string, ManagementObject>();
 
             // COMポート名のみを取得する用の正規表現
             Regex reg = new Regex(com_pattern);
@@ -227,7 +227,7 @@ namespace SerialUtility
                         string com_port_name = reg.Match(str_dev_name).Value;
                         // Add throws if two devices report the same COM name. The exception
                         // reaches the caller, which ComSearcher catches only on refresh passes.
-                        com_deivce_list.Add(com_port_name, pnp);
+                        com_device_list.Add(com_port_name, pnp);
 
                         // デバイスリストの情報を吐き出す
                         WriteLine("----- [Properties]");
@@ -243,12 +243,12 @@ namespace SerialUtility
             }
 
             // ネットワークインターフェースを列挙する
-            foreach (NetworkInterface var in NetworkInterface.GetAllNetworkInterfaces())
+            foreach (NetworkInterface network_interface in NetworkInterface.GetAllNetworkInterfaces())
             {
-                WriteLine("[{0}] [{1}] [{2}]", var.Name, var.GetPhysicalAddress(), var.Description);
+                WriteLine("[{0}] [{1}] [{2}]", network_interface.Name, network_interface.GetPhysicalAddress(), network_interface.Description);
             }
 
-            return com_deivce_list;
+            return com_device_list;
         }
 
         /// <summary>
@@ -268,17 +268,17 @@ namespace SerialUtility
                 {
                     // 今のリストに無いものがあった場合は、
                     // ポートが減った
-                    foreach (string deciced_port_name in _port_list)
+                    foreach (string old_port_name in _port_list)
                     {
                         // Handlers run while the lock is held. A handler that waits on a thread
                         // reading PortList or setting Interval blocks both threads.
-                        if (!get_com_port_list.Contains(deciced_port_name) && !init)
+                        if (!get_com_port_list.Contains(old_port_name) && !init)
                         {
                             if (OnDecreasedPort != null)
                             {
                                 // The sender is always null, so handlers must rely on PortName
                                 // alone.
-                                OnDecreasedPort(null, new ChangePortEventArgs(deciced_port_name));
+                                OnDecreasedPort(null, new ChangePortEventArgs(old_port_name));
                             }
                         }
                     }
