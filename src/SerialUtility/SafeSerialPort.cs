@@ -23,7 +23,7 @@ namespace SerialUtility
         /// Keeps the stream only after the base open succeeds, so Dispose can still reach it after
         /// Close. If the open throws, neither field is set.
         /// </summary>
-        public void Open()
+        public new void Open()
         {
             base.Open();
             _userOpen = true;
