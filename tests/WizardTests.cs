@@ -64,6 +64,9 @@ namespace QFUtil.Tests
 
                 Assert.Equal(moves_on ? "frmSubPortSelect" : "frmSubInputLicense", wizard.Page);
                 Assert.Equal(moves_on ? code : string.Empty, QFUtilMain.Instance.AquestalkLicenseCode);
+                // The port page's search reads the device list; the next test may not write it
+                // until the search has ended.
+                Wizard.Until(() => wizard.NextEnabled, 20);
             }
         }
 
